@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Sockets;
+using System.IO;
+
+namespace ChatService
+{
+    /// <summary>
+    /// Class to Easily read and Write Length Prefixed Data
+    /// </summary>
+    internal class ChatIO
+    {
+        private NetworkStream xStream;
+        public ChatIO(Stream Instance)
+        {
+            xStream = (NetworkStream)Instance;
+        }
+        #region Pulic Methods
+        /// <summary>
+        /// Writes Its length and all the Input bytes
+        /// </summary>
+        /// <param name="buffer">Raw Data For Writing</param>
+        public void WriteBytes(byte[] buffer)
+        {
+            if (!Valid)
+                return;
+            List<byte> xNewBuffer = buffer.ToList();
+            xNewBuffer.InsertRange(0, new byte[] { (byte)(buffer.Length & 0xFF), (byte)((buffer.Length >> 8) & 0xFF), (byte)((buffer.Length >> 16) & 0xFF), (byte)((buffer.Length >> 24) & 0xFF) });
+            xStream.Write(xNewBuffer.ToArray(), 0, xNewBuffer.Count);
+        }
+        /// <summary>
+        /// Writes All to the buffer
+        /// </summary>
+        public void Flush()
+        {
+            if (!Valid)
+                return;
+            xStream.Flush();
+        }
+        /// <summary>
+        /// Reads the 4 byte length, then as many bytes as that length while data is available
+        /// </summary>
+        /// <returns>Raw Message sent</returns>
+        public byte[] ReadToNull()
+        {
+            if (!Valid || !xStream.DataAvailable)
+                return new byte[0];
+            List<byte> buffer = new List<byte>();
+            int NumOfBytes = 0;
+            for (int i = 0; i < 4 && xStream.DataAvailable; i++)
+                NumOfBytes += xStream.ReadByte() << (8 * i);
+            for (int i = 0; i < NumOfBytes && xStream.DataAvailable; i++)
+                buffer.Add((byte)xStream.ReadByte());
+            return buffer.ToArray();
+        }
+        /// <summary>
+        /// Closes The Data Channel
+        /// </summary>
+        public void Close()
+        {
+            if (!Valid)
+                return;
+            xStream.Close();
+        }
+        /// <summary>
+        /// Quick Property test to see if working
+        /// </summary>
+        public bool Valid { get { return xStream.CanRead & xStream.CanWrite; } }
+        #endregion
+    }
+}
