@@ -62,15 +62,15 @@ namespace ChatService
         {
             if (!connected)
                 return;
-            connected = false;
             while (xUsers.Count > 0)
             {
                 SendAction(Action.Disconnect, ASCIIEncoding.ASCII.GetBytes("Server Closed"), xUsers[0]);
                 try { UserKill(xUsers[0]); }
                 catch { }
             }
-            xServer.Close();
+            connected = false;
             Listener.Abort();
+            xServer.Close();
         }
         /// <summary>
         /// Used for Threading Listening
