@@ -137,7 +137,9 @@ namespace ChatService
         /// <param name="Instance">User to receive data</param>
         public void SendBytes(byte[] Data, User Instance)
         {
-            if (Instance == null || !Instance.xStream.Valid)
+            if (Instance == null)
+                return;
+            if (!Instance.xStream.Valid)
                 UserKill(Instance);
             else
                 try
