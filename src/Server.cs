@@ -369,11 +369,10 @@ namespace ChatService
                         Data.AddRange(ASCIIEncoding.ASCII.GetBytes(xServerName));
                     }
                     else
-                    {
                         Data.Add((byte)ReasonCodes.Unknown);
-                        UserKill(i);
-                    }
                     SendBytes(Data.ToArray(), i);
+                    if (Data[1] == (byte)ReasonCodes.Unknown)
+                        UserKill(i);
                     return;
                 }
                 else if (i.UserName.ToLower() == Name.ToLower())
