@@ -50,6 +50,8 @@ namespace ChatService
         internal void Disconnect(string Reason)
         {
             connected = false;
+            if (Thread.CurrentThread != Read)
+                Read.Join();
             xConnection.Close();
             if (WhenDisconnected != null)
                 WhenDisconnected(Reason);
