@@ -39,7 +39,7 @@ namespace ChatService
             xStream.Flush();
         }
         /// <summary>
-        /// Reads the 4 byte length, then as many bytes as that length while data is available
+        /// Once data is available, reads the 4 byte length, then as many bytes as that length, waiting for any that are still on the way
         /// </summary>
         /// <returns>Raw Message sent</returns>
         public byte[] ReadToNull()
@@ -47,11 +47,11 @@ namespace ChatService
             if (!Valid || !xStream.DataAvailable)
                 return new byte[0];
             List<byte> buffer = new List<byte>();
-            int NumOfBytes = 0;
-            for (int i = 0; i < 4 && xStream.DataAvailable; i++)
-                NumOfBytes += xStream.ReadByte() << (8 * i);
-            for (int i = 0; i < NumOfBytes && xStream.DataAvailable; i++)
-                buffer.Add((byte)xStream.ReadByte());
+            int NumOfBytes = 0, xByte = 0;
+            for (int i = 0; i < 4 && (xByte = xStream.ReadByte()) != -1; i++)
+                NumOfBytes += xByte << (8 * i);
+            for (int i = 0; i < NumOfBytes && (xByte = xStream.ReadByte()) != -1; i++)
+                buffer.Add((byte)xByte);
             return buffer.ToArray();
         }
         /// <summary>

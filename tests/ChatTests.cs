@@ -107,9 +107,11 @@ namespace ChatService.Tests
             }
             public void Send(byte[] Data)
             {
-                // One write, as ChatIO reads a packet only while its bytes are already there
+                // Two writes with a pause between, so the reader sees a packet that is split on the way
                 byte[] xPacket = BitConverter.GetBytes(Data.Length).Concat(Data).ToArray();
-                xStream.Write(xPacket, 0, xPacket.Length);
+                xStream.Write(xPacket, 0, xPacket.Length / 2);
+                Thread.Sleep(100);
+                xStream.Write(xPacket, xPacket.Length / 2, xPacket.Length - xPacket.Length / 2);
             }
             public byte[] Receive()
             {
