@@ -79,7 +79,9 @@ namespace ChatService
         {
             while (connected)
             {
-                Socket xClient = xServer.Accept();
+                Socket xClient;
+                try { xClient = xServer.Accept(); }
+                catch { continue; }
                 User Info = new User("", ((IPEndPoint)xClient.RemoteEndPoint).Address, this);
                 Info.xStream  = new ChatIO(new NetworkStream(xClient));
                 Info.StartListen();
