@@ -53,6 +53,8 @@ namespace ChatService
             if (Thread.CurrentThread != Read)
                 Read.Join();
             xConnection.Close();
+            xConnection = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            xConnection.ExclusiveAddressUse = false;
             if (WhenDisconnected != null)
                 WhenDisconnected(Reason);
             Read.Abort();

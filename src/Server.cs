@@ -71,6 +71,8 @@ namespace ChatService
             connected = false;
             Listener.Abort();
             xServer.Close();
+            xServer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            xServer.ExclusiveAddressUse = false;
         }
         /// <summary>
         /// Used for Threading Listening

@@ -285,6 +285,11 @@ namespace ChatService.Tests
             WaitFor(() => xRemoved != null);
             Assert.Same(xUser, xRemoved);
             Assert.Empty(xHub.Users);
+
+            // The same Client joins again
+            xAlice.Joined = false;
+            xAlice.Chat.Connect();
+            WaitFor(() => xAlice.Joined && xHub.GetUser("alice") != null);
         }
 
         [Fact]
@@ -306,6 +311,10 @@ namespace ChatService.Tests
                 Assert.False(xHub.Connected);
                 Assert.Equal(new[] { "alice", "bob" }, xRemoved.Select(u => u.UserName).OrderBy(n => n));
             }
+
+            // A stopped server starts again
+            xServer.Connect();
+            Assert.True(xServer.Connected);
         }
 
         [Fact]
