@@ -18,7 +18,7 @@ namespace ChatService
         internal bool connected = false;
         private Thread Listener;
         private ushort port;
-        public User[] Users { get { return xUsers.ToArray(); } }
+        public User[] Users { get { lock (xUsers) return xUsers.ToArray(); } }
         public User[] Banned { get { return xBanned.ToArray(); } }
         public string ServerName { get { return xServerName; } }
         public int Port { get { return port; } }
@@ -62,12 +62,13 @@ namespace ChatService
         {
             if (!connected)
                 return;
-            while (xUsers.Count > 0)
-            {
-                SendAction(Action.Disconnect, ASCIIEncoding.ASCII.GetBytes("Server Closed"), xUsers[0]);
-                try { UserKill(xUsers[0]); }
-                catch { }
-            }
+            lock (xUsers)
+                while (xUsers.Count > 0)
+                {
+                    SendAction(Action.Disconnect, ASCIIEncoding.ASCII.GetBytes("Server Closed"), xUsers[0]);
+                    try { UserKill(xUsers[0]); }
+                    catch { }
+                }
             connected = false;
             Listener.Abort();
             xServer.Close();
@@ -123,15 +124,18 @@ namespace ChatService
         /// <param name="Data">The Information to be sent</param>
         public void SendBytes(byte[] Data)
         {
-            for (int i = 0; i < xUsers.Count; i++)
+            lock (xUsers)
             {
-                try { xUsers[i].xStream.WriteBytes(Data); }
-                catch { UserKill(xUsers[i--]); }
-            }
-            for (int i = 0; i < xUsers.Count; i++)
-            {
-                try { xUsers[i].xStream.Flush(); }
-                catch { UserKill(xUsers[i--]); }
+                for (int i = 0; i < xUsers.Count; i++)
+                {
+                    try { xUsers[i].xStream.WriteBytes(Data); }
+                    catch { UserKill(xUsers[i--]); }
+                }
+                for (int i = 0; i < xUsers.Count; i++)
+                {
+                    try { xUsers[i].xStream.Flush(); }
+                    catch { UserKill(xUsers[i--]); }
+                }
             }
         }
         /// <summary>
@@ -196,7 +200,7 @@ namespace ChatService
         /// <returns>User Instance on Previous Name</returns>
         public User GetUser(string Name)
         {
-            foreach (User i in xUsers)
+            foreach (User i in Users)
                 if (i.UserName.ToLower() == Name.ToLower())
                     return i;
             return null;
@@ -209,7 +213,7 @@ namespace ChatService
         /// <returns>User Instance</returns>
         public User GetUser(IPAddress IP)
         {
-            foreach (User i in xUsers)
+            foreach (User i in Users)
                 if (IP.Equals(i.Address))
                     return i;
             return null;
@@ -344,7 +348,7 @@ namespace ChatService
         internal void UserKill(User Victim)
         {
             Victim.xStream.Close();
-            xUsers.Remove(Victim);
+            lock (xUsers) xUsers.Remove(Victim);
             if (WhenUserRemoved != null)
                 WhenUserRemoved(Victim);
             Victim.Listener.Abort();
@@ -364,7 +368,7 @@ namespace ChatService
                 SendBytes(Data.ToArray(), xuser);
                 return;
             }
-            foreach (User i in xUsers)
+            foreach (User i in Users)
                 if (i == xuser)
                 {
                     if (NameChange(i, Name))
@@ -395,7 +399,7 @@ namespace ChatService
             xuser.xUserName = Name;
             Data.Add((byte)ReasonCodes.Success);
             Data.AddRange(ASCIIEncoding.ASCII.GetBytes(xServerName));
-            xUsers.Add(xuser);
+            lock (xUsers) xUsers.Add(xuser);
             SendBytes(Data.ToArray(), xuser);
             if (WhenNewConnection != null)
                 WhenNewConnection(xuser);

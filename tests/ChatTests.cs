@@ -148,6 +148,18 @@ namespace ChatService.Tests
             Assert.Equal(IPAddress.Loopback, xUser.Address);
             Assert.Same(xUser, xHub.GetUser("ALICE"));
             Assert.Same(xUser, xHub.GetUser(IPAddress.Loopback));
+
+            // Users join on their own threads while another thread looks through the list
+            bool xDone = false;
+            Exception xError = null;
+            Thread xLookup = new Thread(() => { try { while (!xDone) xHub.GetUser("nobody"); } catch (Exception e) { xError = e; } });
+            xLookup.Start();
+            Join("bob");
+            Join("carol");
+            xDone = true;
+            xLookup.Join();
+            Assert.Null(xError);
+            Assert.Equal(3, xHub.Users.Length);
         }
 
         [Fact]
