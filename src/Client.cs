@@ -49,6 +49,8 @@ namespace ChatService
         /// <param name="Reason">Reason to Disconnect</param>
         internal void Disconnect(string Reason)
         {
+            if (!connected)
+                return;
             connected = false;
             if (Thread.CurrentThread != Read)
                 Read.Join();

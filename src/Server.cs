@@ -334,7 +334,7 @@ namespace ChatService
             if (xServerName.Replace(" ", "").ToLower() == Name.Replace(" ", "").ToLower())
                 return false;
             foreach (User i in Users)
-                if (i.UserName.ToLower() == Name.ToLower())
+                if (i != Changer && i.UserName.ToLower() == Name.ToLower())
                     return false;
             Changer.xUserName = Name;
             if (WhenNameChanged != null)
