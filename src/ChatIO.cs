@@ -16,7 +16,7 @@ namespace ChatService
         {
             xStream = (NetworkStream)Instance;
         }
-        #region Pulic Methods
+        #region Public Methods
         /// <summary>
         /// Writes Its length and all the Input bytes
         /// </summary>

@@ -136,7 +136,7 @@ namespace ChatService
         public delegate void OnUnknownData(byte[] Data);
         public event OnUnknownData WhenUnknownReached;
         #endregion
-        #region Hack Text
+        #region Parse Methods
         /// <summary>
         /// Parses the Raw data given from Server then send it to correct Action
         /// </summary>
