@@ -303,9 +303,7 @@ namespace ChatService
         /// <returns>True if Succesful, False if Failed</returns>
         public bool Unban(User Instance)
         {
-            int tmp = xBanned.Count;
-            xBanned.Remove(Instance);
-            return xBanned.Count < tmp;
+            return xBanned.Remove(Instance);
         }
         /// <summary>
         /// Unbans A specific user
