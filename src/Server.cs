@@ -85,9 +85,9 @@ namespace ChatService
                 Socket xClient;
                 try { xClient = xServer.Accept(); }
                 catch { continue; }
-                User Info = new User("", ((IPEndPoint)xClient.RemoteEndPoint).Address, this);
-                Info.xStream  = new ChatIO(new NetworkStream(xClient));
-                Info.StartListen();
+                User xNewUser = new User("", ((IPEndPoint)xClient.RemoteEndPoint).Address, this);
+                xNewUser.xStream  = new ChatIO(new NetworkStream(xClient));
+                xNewUser.StartListen();
             }
             Thread.CurrentThread.Abort();
         }
